@@ -12,4 +12,12 @@ public sealed class AppSettings
     public List<string> LockedFonts { get; set; } = [];
     public string BackupFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "字港备份");
     public string PreviewFolder { get; set; } = "";
+    public ApiProfile Api { get; set; } = new();
+    public string ApiKey { get; set; } = "";
+    /// <summary>ApiSettingsWindow.Signature of the profile and key whose vision check passed.</summary>
+    public string VisionSignature { get; set; } = "";
+    /// <summary>Annotations by binding (path, family, style, file size and time).</summary>
+    public Dictionary<string, FontAnnotation> Annotations { get; set; } = [];
+    /// <summary>Annotations by fingerprint (file hash, family, style), reused when a file comes back.</summary>
+    public Dictionary<string, FontAnnotation> AnnotationCache { get; set; } = [];
 }
