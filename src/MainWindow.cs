@@ -33,6 +33,7 @@ public sealed class MainWindow : Window
         toolbar.Children.Add(_category); toolbar.Children.Add(DialogUi.Button("加入分类", (_, _) => AddToCategory()));
         foreach (var button in new[] { DialogUi.Button("系统字体保护", (_, _) => new SystemFontProtectionWindow(_fonts) { Owner = this }.Show()),
             DialogUi.Button("API 设置", (_, _) => ConfigureTaggingApi()), DialogUi.Button("AI 标注", (_, _) => OpenTagging()), DialogUi.Button("备份设置", (_, _) => ChooseBackupFolder()),
+            DialogUi.Button("备份与恢复", (_, _) => new BackupWindow(this) { Owner = this }.Show()), DialogUi.Button("Illustrator 字体检查", (_, _) => new IllustratorCheckWindow(this) { Owner = this }.Show()),
             DialogUi.Button("检查更新", async (_, _) => await CheckUpdate()) }) toolbar.Children.Add(button);
         DockPanel.SetDock(_status, Dock.Bottom); root.Children.Add(_status);
 
