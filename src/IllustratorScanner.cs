@@ -260,20 +260,24 @@ public sealed partial class IllustratorScanner
             cancellationToken.ThrowIfCancellationRequested();
             // Latin1 preserves byte values, keeping regexes stable for Illustrator's mixed PDF/XMP markers.
             var text = carry + Encoding.Latin1.GetString(buffer, 0, read);
-            CollectMatches(text, result);
+            CollectMatches(text, result, stream.Position < stream.Length);
             carry = text.Length <= Overlap ? text : text[^Overlap..];
         }
         return result;
     }
 
-    private static void CollectMatches(string text, HashSet<string> result)
+    private static void CollectMatches(string text, HashSet<string> result, bool more)
     {
-        foreach (Match match in PdfFontRegex().Matches(text)) AddCleanName(match.Groups["name"].Value, result);
+        // While more of the file follows, a name that runs to the end of the text may be cut by
+        // the chunk boundary. It is skipped here and read whole from the overlap next time.
+        foreach (Match match in PdfFontRegex().Matches(text)) if (!more || match.Index + match.Length < text.Length) AddCleanName(match.Groups["name"].Value, result);
         foreach (Match match in FontFamilyRegex().Matches(text)) AddCleanName(match.Groups["name"].Value, result);
         foreach (Match match in DocumentFontsRegex().Matches(text))
-            foreach (var part in match.Groups["name"].Value.Replace("%%+", " ").Split([' ', '\t', ',', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in match.Groups["name"].Value.Replace("%%+", " ").Split([' ', '\t', ',', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                .SkipLast(more && match.Index + match.Length == text.Length ? 1 : 0))
                 AddCleanName(part, result);
-        foreach (Match match in XmpFontRegex().Matches(text)) AddCleanName(WebUtility.HtmlDecode(match.Groups["name"].Value), result);
+        // XMP is UTF-8; the Latin1 text gives back its bytes unchanged.
+        foreach (Match match in XmpFontRegex().Matches(text)) AddCleanName(WebUtility.HtmlDecode(Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(match.Groups["name"].Value))), result);
     }
 
     private static void AddCleanName(string raw, HashSet<string> result)
