@@ -56,8 +56,8 @@ public sealed class FontService
 
     private static void ReadRegistryFonts(RegistryHive hive, RegistryView view, string keyPath, bool system, AppSettings settings, List<FontItem> target)
     {
-        using var localMachine = RegistryKey.OpenBaseKey(hive, view);
-        using var key = localMachine.OpenSubKey(keyPath);
+        using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+        using var key = baseKey.OpenSubKey(keyPath);
         if (key is null) return;
         foreach (var name in key.GetValueNames())
         {
@@ -222,8 +222,8 @@ public sealed class FontService
         if (!File.Exists(entry.OriginalPath))
             File.Copy(entry.BackupPath, entry.OriginalPath);
         var hive = Enum.Parse<RegistryHive>(entry.RegistryHiveName);
-        using var machine = RegistryKey.OpenBaseKey(hive, hive == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default);
-        using var key = machine.OpenSubKey(entry.RegistryKeyPath, true) ?? throw new UnauthorizedAccessException("无法写入字体注册表。");
+        using var baseKey = RegistryKey.OpenBaseKey(hive, hive == RegistryHive.LocalMachine ? RegistryView.Registry64 : RegistryView.Default);
+        using var key = baseKey.OpenSubKey(entry.RegistryKeyPath, true) ?? throw new UnauthorizedAccessException("无法写入字体注册表。");
         // With no saved value, a machine entry gets a bare file name, which is resolved against
         // the Fonts folder as in Scan. A user entry gets the full path.
         var registryValue = string.IsNullOrWhiteSpace(entry.RegistryValue)
