@@ -18,7 +18,7 @@ public sealed class IconGeometryConverter:IValueConverter {
  /// first hit wins (so "删除设置" gets the delete icon), then basic classes, then a fixed default. Each
  /// call parses a new geometry. Freezing it lets WPF share it without tracking changes.
  /// </summary>
- public static Geometry For(string name){name=name.Replace("  ×", "").Split(" · ")[0];var key=Paths.TryGetValue(name,out var p)?p:(FontTaxonomy.Groups.FirstOrDefault(g=>g.Name==name) is {} group?Paths[group.Tags[0]]:name.Contains("删除")?Paths["备份并删除"]:name.Contains("应用")?Paths["应用 ↗"]:(name.Contains("扫描")||name.Contains("刷新"))?Paths["刷新字体"]:name.Contains("设置")?Paths["API 设置"]:name.Contains("保存")?Paths["保存标签"]:name.Contains("全选")?Paths["全选当前"]:FontTaxonomy.Basic.Contains(name)?Paths["已安装字体"]:"M3 7H10L13 10H21V21H3Z");var geometry=Geometry.Parse(key);geometry.Freeze();return geometry;}
+ public static Geometry For(string name){name=name.Replace("  ×", "").Split(" · ")[0];var data=Paths.TryGetValue(name,out var p)?p:(FontTaxonomy.Groups.FirstOrDefault(g=>g.Name==name) is {} group?Paths[group.Tags[0]]:name.Contains("删除")?Paths["备份并删除"]:name.Contains("应用")?Paths["应用 ↗"]:(name.Contains("扫描")||name.Contains("刷新"))?Paths["刷新字体"]:name.Contains("设置")?Paths["API 设置"]:name.Contains("保存")?Paths["保存标签"]:name.Contains("全选")?Paths["全选当前"]:FontTaxonomy.Basic.Contains(name)?Paths["已安装字体"]:"M3 7H10L13 10H21V21H3Z");var geometry=Geometry.Parse(data);geometry.Freeze();return geometry;}
     /// <summary>
     /// A null value becomes an empty string and goes through the same lookup.
     /// </summary>
