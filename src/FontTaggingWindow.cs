@@ -128,7 +128,7 @@ public sealed class FontTaggingWindow : Window
                 currentName = "验证模型视觉能力"; itemElapsed.Restart(); _status.Text = "正在自动验证模型视觉能力…"; _progress.IsIndeterminate = true;
                 // A fresh random six-digit number means the model can only pass by reading the
                 // image, not by guessing a fixed answer.
-                int random = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000); string number = random.ToString();
+                string number = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
                 var image = FontSample.Render(new FontFamily("Segoe UI"), FontWeights.Normal, FontStyles.Normal, number);
                 // Verification runs before any font sample is sent; on failure nothing is
                 // uploaded.
@@ -176,7 +176,7 @@ public sealed class FontTaggingWindow : Window
                         if (latest.UpdatedUtc >= startedUtc || (_selected.IsChecked != true && FontTaxonomy.IsComplete(latest)))
                             result = latest;
                         else if (_selected.IsChecked != true && FontTaxonomy.Basic.Contains(latest.Basic) && latest.Basic != "其他/待确认")
-                        { result.Basic = latest.Basic!; result.Origin = "AI 补全风格，保留人工基础类型"; result.NeedsReview |= result.Styles.Count == 0; result.Attributes = [.. latest.Attributes]; }
+                        { result.Basic = latest.Basic; result.Origin = "AI 补全风格，保留人工基础类型"; result.NeedsReview |= result.Styles.Count == 0; result.Attributes = [.. latest.Attributes]; }
                     }
                     // Incomplete results are still saved and only counted as pending.
                     if (!FontTaxonomy.IsComplete(result)) pending++;

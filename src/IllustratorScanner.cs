@@ -301,7 +301,7 @@ public sealed partial class IllustratorScanner
             ?? fonts.FirstOrDefault(f => Normalize(f.FamilyName, true) == family)
             ?? (family.Length < 4 ? null : fonts.FirstOrDefault(f =>
             {
-                var candidate = Normalize(f.FamilyName!, true);
+                var candidate = Normalize(f.FamilyName, true);
                 return candidate.Length >= 4 && (candidate.Contains(family, StringComparison.Ordinal) || family.Contains(candidate, StringComparison.Ordinal));
             }));
     }
